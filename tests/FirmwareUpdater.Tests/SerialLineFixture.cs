@@ -15,6 +15,7 @@ namespace FirmwareUpdater.Tests
     {
         public readonly string Folder = Directory.CreateTempSubdirectory("fwtest").FullName;
         public readonly string ToolTty;
+        private readonly string deviceTty;
         public readonly string FirmwareFile;
 
         private Process socat;
@@ -25,10 +26,11 @@ namespace FirmwareUpdater.Tests
         public SerialLineFixture()
         {
             this.ToolTty = Path.Combine(this.Folder, "ttyFW");
+            this.deviceTty = Path.Combine(this.Folder, "ttyDEV");
             this.FirmwareFile = this.WriteFirmware("PB1000-firmware", "FIRMWARE IMAGE v2\n", "checksum data\n");
-            this.socat = Start("socat", "pty,raw,echo=0,link=" + this.ToolTty + " pty,raw,echo=0,link=" + this.Folder + "/ttyDEV");
+            this.socat = Start("socat", "pty,raw,echo=0,link=" + this.ToolTty + " pty,raw,echo=0,link=" + this.deviceTty);
 
-            while (!File.Exists(this.Folder + "/ttyDEV"))
+            while (!File.Exists(this.deviceTty))
             {
                 Thread.Sleep(50);
             }
@@ -52,7 +54,7 @@ namespace FirmwareUpdater.Tests
         public void StartDevice(string version)
         {
             Stop(this.device);
-            this.device = StartStub("device " + this.Folder + "/ttyDEV " + this.FirmwareFile + " " + version);
+            this.device = StartStub("device " + this.deviceTty + " " + this.FirmwareFile + " " + version);
         }
 
 
