@@ -37,6 +37,7 @@ namespace FirmwareUpdater
                 this.serialPort.Open();
                 this.serialPort.StopBits = StopBits.One;
                 this.serialPort.DataReceived += new SerialDataReceivedEventHandler(this.OnDataReceived);
+                this.connected = true;
 
                 return 0;
             }
@@ -131,6 +132,7 @@ namespace FirmwareUpdater
 
                 this.serialPort.Close();
                 this.serialPort.Dispose();
+                this.connected = false;
             }
             catch (Exception e)
             {

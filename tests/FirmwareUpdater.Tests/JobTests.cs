@@ -77,6 +77,12 @@ namespace FirmwareUpdater.Tests
 
             Assert.False(strangerConnected);
 
+            SerialCommunicator communicator = new SerialCommunicator();
+            communicator.initDevice(this.line.ToolTty);
+            Assert.True(communicator.IsConnected());
+            communicator.deinitDevice();
+            Assert.False(communicator.IsConnected());
+
             this.WithSession(DeviceMode.PB1000, session =>
             {
                 Assert.True(session.IsConnected());
