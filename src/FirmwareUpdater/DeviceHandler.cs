@@ -172,6 +172,8 @@ namespace FirmwareUpdater {
             try
             {
                 this.messageSentFlag = true;
+                this.deviceResponseFlag = false;
+                this.rawResponseMessage = null;
 
 
                 if (this.communicator.send(request) != 0)
@@ -182,11 +184,18 @@ namespace FirmwareUpdater {
                 }
 
 
+                var stopTime = DateTime.Now.AddSeconds(Convert.ToInt32(ConfigurationManager.AppSettings[StringTable.GetString30()].ToString()));
+
                 while (!this.deviceResponseFlag && this.devicePortStatus)
                 {
                     try
                     {
                         Thread.Sleep(10);
+
+                        if (DateTime.Now > stopTime)
+                        {
+                            break;
+                        }
                     }
                     catch (Exception)
                     {
@@ -248,6 +257,9 @@ namespace FirmwareUpdater {
 
 
                 requestMessage += Utils.EOF_NEWLINE;
+
+                this.deviceResponseFlag = false;
+                this.responseMessage = StringTable.GetString0();
 
                 if (this.communicator.send(requestMessage) != 0)
                 {

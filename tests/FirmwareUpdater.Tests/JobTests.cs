@@ -102,9 +102,12 @@ namespace FirmwareUpdater.Tests
             {
                 Assert.Equal("1.0.0", session.ReadFirmwareVersion().fmversion);
                 Assert.False(AppFlags.bp);
+
+                // A device that has lost the session key stays silent: no earlier reply stands in for its answer.
+                this.line.StartDevice(null);
+                Assert.Throws<Exception>(() => session.ReadFirmwareVersion());
             });
 
-            this.line.StartDevice(null);
             this.WithSession(DeviceMode.PB1000, session =>
             {
                 Assert.Null(session.ReadFirmwareVersion());
@@ -190,7 +193,21 @@ namespace FirmwareUpdater.Tests
         public void ReadsTheStatusCodeInFactoryMode()
         {
             this.line.StartDevice("1.0.0");
-            this.WithSession(DeviceMode.FACTORY, session => Assert.Equal(0, session.GetStatusCode()));
+            this.WithSession(DeviceMode.FACTORY, session =>
+            {
+                Assert.Equal(0, session.GetStatusCode());
+
+                this.line.StopDevice();
+
+                try
+                {
+                    Assert.Equal(StringTable.GetString83(), Assert.Throws<Exception>(() => session.GetStatusCode()).Message);
+                }
+                finally
+                {
+                    this.line.StartDevice("1.0.0");
+                }
+            });
         }
     }
 }

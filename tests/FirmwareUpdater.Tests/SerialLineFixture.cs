@@ -58,6 +58,12 @@ namespace FirmwareUpdater.Tests
         }
 
 
+        public void StopDevice()
+        {
+            Stop(this.device);
+        }
+
+
         public void StartService()
         {
             this.service = StartStub("service " + ConfigurationManager.AppSettings["ServicePort"] + " PB1000 2.0.0 " + this.FirmwareFile);
