@@ -174,10 +174,10 @@ namespace FirmwareUpdater
             try
             {
 
-                D myRequest = new D(Utils.MGT_REQ_GETVERSION, this.deviceHandler.getDeviceModel(), this.deviceHandler.GetIvSource());
+                ManagementRequest myRequest = new ManagementRequest(Utils.MGT_REQ_GETVERSION, this.deviceHandler.getDeviceModel(), this.deviceHandler.GetIvSource());
 
 
-                string message = myRequest.A();
+                string message = myRequest.Send();
 
 
                 if (message == StringTable.GetString0())
@@ -297,10 +297,10 @@ namespace FirmwareUpdater
 
 
 
-                D myRequest = new D(Utils.MGT_REQ_UPDATE_FIRMWARE, this.GetDeviceModel(), this.GetDeviceKey(), timeout);
+                ManagementRequest myRequest = new ManagementRequest(Utils.MGT_REQ_UPDATE_FIRMWARE, this.GetDeviceModel(), this.GetDeviceKey(), timeout);
 
 
-                message = myRequest.A();
+                message = myRequest.Send();
 
                 if (message != StringTable.GetString0())
                 {

@@ -12,7 +12,7 @@ namespace L1_Firmware_Update_Tool.App_Code.BusinessObject
     /// One request to the management service: a line of request code, device model and key,
     /// answered by a PBMgtRes in XML before the service closes the connection.
     /// </summary>
-    class D
+    class ManagementRequest
     {
         private int request;
         private string model;
@@ -20,13 +20,13 @@ namespace L1_Firmware_Update_Tool.App_Code.BusinessObject
         private int timeout;
 
 
-        public D(int request, string model, string key)
+        public ManagementRequest(int request, string model, string key)
             : this(request, model, key, Convert.ToInt32(ConfigurationManager.AppSettings[StringTable.GetString30()]) * 1000)
         {
         }
 
 
-        public D(int request, string model, string key, int timeout)
+        public ManagementRequest(int request, string model, string key, int timeout)
         {
             this.request = request;
             this.model = model;
@@ -35,7 +35,7 @@ namespace L1_Firmware_Update_Tool.App_Code.BusinessObject
         }
 
 
-        public string A()
+        public string Send()
         {
             try
             {
