@@ -81,7 +81,7 @@ namespace Stubs
 
             try
             {
-                request = new CommandFrame(AesCipher.a(data, this.key, this.iv, this.tag));
+                request = new CommandFrame(AesCipher.Decrypt(data, this.key, this.iv, this.tag));
             }
             catch (Exception)
             {
@@ -120,7 +120,7 @@ namespace Stubs
 
             string reply = new CommandFrame(2, request.GetSequence(), payload).ToFrameString();
 
-            this.port.Write(AesCipher.A(Encoding.UTF8.GetBytes(reply), this.key, this.iv, this.tag) + Utils.EOF_NEWLINE);
+            this.port.Write(AesCipher.Encrypt(Encoding.UTF8.GetBytes(reply), this.key, this.iv, this.tag) + Utils.EOF_NEWLINE);
         }
     }
 }

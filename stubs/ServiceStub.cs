@@ -30,7 +30,7 @@ namespace Stubs
             string datFile = firmwareFile.Replace(StringTable.GetString17(), StringTable.GetString36());
             string package = Convert.ToBase64String(Encoding.UTF8.GetBytes(File.ReadAllText(firmwareFile))) + StringTable.GetString88() + Convert.ToBase64String(Encoding.UTF8.GetBytes(File.ReadAllText(datFile)));
 
-            this.checksum = AesCipher.A(Encoding.UTF8.GetBytes(package));
+            this.checksum = AesCipher.Checksum(Encoding.UTF8.GetBytes(package));
         }
 
 

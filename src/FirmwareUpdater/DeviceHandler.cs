@@ -237,7 +237,7 @@ namespace FirmwareUpdater {
                 if (myrequest.GetSequence() == Utils.HANDSHAKE)
                 {
 
-                    requestMessage = PlainEncoder.A(System.Text.Encoding.UTF8.GetBytes(requestMessage));
+                    requestMessage = PlainEncoder.Encode(System.Text.Encoding.UTF8.GetBytes(requestMessage));
                 }
                 else
                 {
@@ -251,7 +251,7 @@ namespace FirmwareUpdater {
                     Array.Copy(ids, ids.Length - 16, tagBytes, 0, 16);
 
 
-                    requestMessage = AesCipher.A(System.Text.Encoding.UTF8.GetBytes(requestMessage), this.dKey, ivBytes, tagBytes);
+                    requestMessage = AesCipher.Encrypt(System.Text.Encoding.UTF8.GetBytes(requestMessage), this.dKey, ivBytes, tagBytes);
                 }
 
 
@@ -358,7 +358,7 @@ namespace FirmwareUpdater {
                     Array.Copy(ids, ids.Length - 16, tagBytes, 0, 16);
 
 
-                    this.responseMessage = AesCipher.a(System.Convert.FromBase64String(responseMessage), this.dKey, ivBytes, tagBytes);
+                    this.responseMessage = AesCipher.Decrypt(System.Convert.FromBase64String(responseMessage), this.dKey, ivBytes, tagBytes);
 
 
                     myResponseMessage = new CommandFrame(this.responseMessage);

@@ -421,7 +421,7 @@ namespace FirmwareUpdater
             try
             {
 
-                string firmwareFileCheckSum = AesCipher.A(System.Text.Encoding.UTF8.GetBytes(respFromKiosk.data.Firmware));
+                string firmwareFileCheckSum = AesCipher.Checksum(System.Text.Encoding.UTF8.GetBytes(respFromKiosk.data.Firmware));
 
                 if (firmwareFileCheckSum == StringTable.GetString0())
                 {

@@ -30,13 +30,13 @@ namespace FirmwareUpdater.Tests
             byte[] key = Utils.getAESKey();
             byte[] iv = RandomNumberGenerator.GetBytes(12);
             byte[] tag = RandomNumberGenerator.GetBytes(16);
-            byte[] sealedData = Convert.FromBase64String(AesCipher.A(Encoding.UTF8.GetBytes("2,0,2,x,0,1.0.0"), key, iv, tag));
+            byte[] sealedData = Convert.FromBase64String(AesCipher.Encrypt(Encoding.UTF8.GetBytes("2,0,2,x,0,1.0.0"), key, iv, tag));
 
-            Assert.Equal("2,0,2,x,0,1.0.0", AesCipher.a(sealedData, key, iv, tag));
-            Assert.ThrowsAny<CryptographicException>(() => AesCipher.a(sealedData, Utils.getAESKey(), iv, tag));
+            Assert.Equal("2,0,2,x,0,1.0.0", AesCipher.Decrypt(sealedData, key, iv, tag));
+            Assert.ThrowsAny<CryptographicException>(() => AesCipher.Decrypt(sealedData, Utils.getAESKey(), iv, tag));
 
             sealedData[0] ^= 1;
-            Assert.ThrowsAny<CryptographicException>(() => AesCipher.a(sealedData, key, iv, tag));
+            Assert.ThrowsAny<CryptographicException>(() => AesCipher.Decrypt(sealedData, key, iv, tag));
         }
     }
 }

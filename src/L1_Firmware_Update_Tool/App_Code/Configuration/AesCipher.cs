@@ -13,7 +13,7 @@ namespace L1_Firmware_Update_Tool.App_Code.Configuration
         private const int TagSize = 16;
 
 
-        public static string A(byte[] data, byte[] key, byte[] iv, byte[] tag)
+        public static string Encrypt(byte[] data, byte[] key, byte[] iv, byte[] tag)
         {
             byte[] sealedData = new byte[data.Length + TagSize];
 
@@ -26,7 +26,7 @@ namespace L1_Firmware_Update_Tool.App_Code.Configuration
         }
 
 
-        public static string a(byte[] data, byte[] key, byte[] iv, byte[] tag)
+        public static string Decrypt(byte[] data, byte[] key, byte[] iv, byte[] tag)
         {
             byte[] plainData = new byte[data.Length - TagSize];
 
@@ -39,7 +39,7 @@ namespace L1_Firmware_Update_Tool.App_Code.Configuration
         }
 
 
-        public static string A(byte[] data)
+        public static string Checksum(byte[] data)
         {
             return Convert.ToHexString(SHA256.HashData(data));
         }

@@ -7,7 +7,7 @@ namespace L1_Firmware_Update_Tool.App_Code.Configuration
     /// </summary>
     static class PlainEncoder
     {
-        public static string A(byte[] data)
+        public static string Encode(byte[] data)
         {
             return Convert.ToBase64String(data);
         }
