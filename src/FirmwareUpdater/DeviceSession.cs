@@ -97,19 +97,19 @@ namespace FirmwareUpdater
 
                 if(response == StringTable.GetString81())
                 {
-                    AppFlags.bp = true;
+                    AppFlags.noFirmwareVersion = true;
                     return myDeviceInfo;
 
                 }
                 else
                 {
-                    AppFlags.bp = false;
+                    AppFlags.noFirmwareVersion = false;
                 }
 
 
                 myDeviceInfo = new DeviceInfo();
                 myDeviceInfo.fmversion = response;
-                myDeviceInfo.mi = StringTable.GetString22();
+                myDeviceInfo.model = StringTable.GetString22();
 
                 return myDeviceInfo;
 

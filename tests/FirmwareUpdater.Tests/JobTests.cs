@@ -101,7 +101,7 @@ namespace FirmwareUpdater.Tests
             this.WithSession(DeviceMode.PB1000, session =>
             {
                 Assert.Equal("1.0.0", session.ReadFirmwareVersion().fmversion);
-                Assert.False(AppFlags.bp);
+                Assert.False(AppFlags.noFirmwareVersion);
 
                 // A device that has lost the session key stays silent: no earlier reply stands in for its answer.
                 this.line.StartDevice(null);
@@ -111,7 +111,7 @@ namespace FirmwareUpdater.Tests
             this.WithSession(DeviceMode.PB1000, session =>
             {
                 Assert.Null(session.ReadFirmwareVersion());
-                Assert.True(AppFlags.bp);
+                Assert.True(AppFlags.noFirmwareVersion);
             });
         }
 

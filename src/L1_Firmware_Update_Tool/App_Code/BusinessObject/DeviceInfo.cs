@@ -6,6 +6,6 @@ namespace L1_Firmware_Update_Tool.App_Code.BusinessObject
     class DeviceInfo
     {
         public string fmversion;
-        public string mi;
+        public string model;
     }
 }

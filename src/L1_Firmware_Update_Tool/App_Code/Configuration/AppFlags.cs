@@ -3,6 +3,6 @@ namespace L1_Firmware_Update_Tool.App_Code.Configuration
     static class AppFlags
     {
         // Set by ReadFirmwareVersion when the device has no firmware version.
-        public static bool bp;
+        public static bool noFirmwareVersion;
     }
 }
