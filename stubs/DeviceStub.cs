@@ -88,7 +88,7 @@ namespace Stubs
                 // Not under the current key: only a new connection's plain handshake comes so.
                 request = new CommandFrame(Encoding.UTF8.GetString(data));
 
-                if (request.GetSequence() != Utils.HANDSHAKE)
+                if (request.GetCommandCode() != Utils.HANDSHAKE)
                 {
                     throw new InvalidDataException("neither under the session key nor a handshake");
                 }
@@ -96,7 +96,7 @@ namespace Stubs
 
             string payload = StringTable.GetString0();
 
-            switch (request.GetSequence())
+            switch (request.GetCommandCode())
             {
                 case Utils.HANDSHAKE:
                     Console.WriteLine("handshake");
@@ -114,11 +114,11 @@ namespace Stubs
                     return;
 
                 default:
-                    Console.WriteLine("unknown request " + request.GetSequence());
+                    Console.WriteLine("unknown request " + request.GetCommandCode());
                     return;
             }
 
-            string reply = new CommandFrame(2, request.GetSequence(), payload).ToFrameString();
+            string reply = new CommandFrame(2, request.GetCommandCode(), payload).ToFrameString();
 
             this.port.Write(AesCipher.Encrypt(Encoding.UTF8.GetBytes(reply), this.key, this.iv, this.tag) + Utils.EOF_NEWLINE);
         }

@@ -11,11 +11,11 @@ namespace FirmwareUpdater {
     {
 
 
-        private int messageID;
+        private int messageType;
         private int crc;
-        private int deviceID;
+        private int commandCode;
         private String timestamp;
-        private int substreamID;
+        private int errorCode;
         private String payload;
 
 
@@ -54,28 +54,28 @@ namespace FirmwareUpdater {
 
 
 
-        public CommandFrame(int messageID, int deviceID)
+        public CommandFrame(int messageType, int commandCode)
         {
             this.ResetFields();
 
-            this.messageID = messageID;
+            this.messageType = messageType;
 
-            this.deviceID = deviceID;
+            this.commandCode = commandCode;
 
-            this.substreamID = 0;
+            this.errorCode = 0;
         }
 
 
 
 
-        public CommandFrame(int messageID, int deviceID, string payload)
+        public CommandFrame(int messageType, int commandCode, string payload)
         {
             this.ResetFields();
-            this.messageID = messageID;
+            this.messageType = messageType;
 
-            this.deviceID = deviceID;
+            this.commandCode = commandCode;
             this.payload = payload;
-            this.substreamID = 0;
+            this.errorCode = 0;
         }
 
 
@@ -85,11 +85,11 @@ namespace FirmwareUpdater {
 
         public void ResetFields()
         {
-            this.messageID = 0;
+            this.messageType = 0;
             this.crc = 0;
-            this.deviceID = 0;
+            this.commandCode = 0;
             this.timestamp = StringTable.GetString0();
-            this.substreamID = 0;
+            this.errorCode = 0;
             this.payload = StringTable.GetString0();
         }
 
@@ -114,7 +114,7 @@ namespace FirmwareUpdater {
 
                     case 0:
 
-                        this.SetCommandCode(Convert.ToInt32(messageArray[i]));
+                        this.SetMessageType(Convert.ToInt32(messageArray[i]));
 
                         break;
 
@@ -126,13 +126,13 @@ namespace FirmwareUpdater {
 
                     case 2:
 
-                        this.SetSequence(Convert.ToInt32(messageArray[i]));
+                        this.SetCommandCode(Convert.ToInt32(messageArray[i]));
 
                         break;
 
                     case 3:
 
-                        this.SetLabel(messageArray[i]);
+                        this.SetTimestamp(messageArray[i]);
 
                         break;
 
@@ -172,11 +172,11 @@ namespace FirmwareUpdater {
             this.crc = this.ComputeCrc(this.payload);
 
 
-            string myMessage = this.messageID.ToString() + Utils.SEPERATOR +
+            string myMessage = this.messageType.ToString() + Utils.SEPERATOR +
                 this.crc.ToString() + Utils.SEPERATOR +
-                this.deviceID.ToString() + Utils.SEPERATOR +
+                this.commandCode.ToString() + Utils.SEPERATOR +
                 Utils.getSystemTimeStamp() + Utils.SEPERATOR +
-                this.substreamID.ToString() + Utils.SEPERATOR +
+                this.errorCode.ToString() + Utils.SEPERATOR +
                 this.payload;
 
             return myMessage;
@@ -186,17 +186,17 @@ namespace FirmwareUpdater {
 
 
 
-        public int GetCommandCode()
+        public int GetMessageType()
         {
-            return this.messageID;
+            return this.messageType;
         }
 
 
 
 
-        public void SetCommandCode(int messageID)
+        public void SetMessageType(int messageType)
         {
-            this.messageID = messageID;
+            this.messageType = messageType;
         }
 
 
@@ -220,28 +220,28 @@ namespace FirmwareUpdater {
 
 
 
-        public int GetSequence()
+        public int GetCommandCode()
         {
-            return this.deviceID;
+            return this.commandCode;
         }
 
 
 
 
-        public void SetSequence(int deviceID)
+        public void SetCommandCode(int commandCode)
         {
-            this.deviceID = deviceID;
+            this.commandCode = commandCode;
         }
 
 
 
 
-        public String GetLabel()
+        public String GetTimestamp()
         {
             return this.timestamp;
         }
 
-        public void SetLabel(String timestamp)
+        public void SetTimestamp(String timestamp)
         {
             this.timestamp = timestamp;
         }
@@ -250,14 +250,14 @@ namespace FirmwareUpdater {
 
         public int GetErrorCode()
         {
-            return this.substreamID;
+            return this.errorCode;
         }
 
 
 
-        public void SetErrorCode(int substreamID)
+        public void SetErrorCode(int errorCode)
         {
-            this.substreamID = substreamID;
+            this.errorCode = errorCode;
         }
 
 

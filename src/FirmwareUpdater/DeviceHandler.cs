@@ -106,9 +106,9 @@ namespace FirmwareUpdater {
                 return status;
             }
 
-            myRequest.SetCommandCode(1);
+            myRequest.SetMessageType(1);
             myRequest.SetCrc(0);
-            myRequest.SetSequence(Utils.HANDSHAKE);
+            myRequest.SetCommandCode(Utils.HANDSHAKE);
             myRequest.SetPayload(Convert.ToBase64String(this.dKey));
 
 
@@ -124,7 +124,7 @@ namespace FirmwareUpdater {
 
             CommandFrame deviceHandshakeResponse = new CommandFrame(response);
 
-            if (deviceHandshakeResponse.GetSequence() == Utils.HANDSHAKE && deviceHandshakeResponse.GetErrorCode() == 0)
+            if (deviceHandshakeResponse.GetCommandCode() == Utils.HANDSHAKE && deviceHandshakeResponse.GetErrorCode() == 0)
             {
                 status = 0;
             }
@@ -234,7 +234,7 @@ namespace FirmwareUpdater {
                 CommandFrame myrequest = new CommandFrame(requestMessage);
 
 
-                if (myrequest.GetSequence() == Utils.HANDSHAKE)
+                if (myrequest.GetCommandCode() == Utils.HANDSHAKE)
                 {
 
                     requestMessage = PlainEncoder.Encode(System.Text.Encoding.UTF8.GetBytes(requestMessage));
@@ -337,7 +337,7 @@ namespace FirmwareUpdater {
                     myResponseMessage = new CommandFrame(responseMessage);
 
 
-                    if (myResponseMessage.GetCommandCode() == 2)
+                    if (myResponseMessage.GetMessageType() == 2)
                     {
                         this.responseMessage = responseMessage;
                         this.deviceResponseFlag = true;
@@ -363,7 +363,7 @@ namespace FirmwareUpdater {
 
                     myResponseMessage = new CommandFrame(this.responseMessage);
 
-                    if (myResponseMessage.GetCommandCode() == 2)
+                    if (myResponseMessage.GetMessageType() == 2)
                     {
                         this.deviceResponseFlag = true;
                     }

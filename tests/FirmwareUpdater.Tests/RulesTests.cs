@@ -14,8 +14,8 @@ namespace FirmwareUpdater.Tests
         {
             CommandFrame parsed = new CommandFrame(new CommandFrame(2, Utils.GET_FIRMWARE_VERSION, "1.0.0,beta,2").ToFrameString());
 
-            Assert.Equal(2, parsed.GetCommandCode());
-            Assert.Equal(Utils.GET_FIRMWARE_VERSION, parsed.GetSequence());
+            Assert.Equal(2, parsed.GetMessageType());
+            Assert.Equal(Utils.GET_FIRMWARE_VERSION, parsed.GetCommandCode());
             Assert.Equal(0, parsed.GetErrorCode());
             Assert.Equal("1.0.0,beta,2", parsed.GetPayload());
 

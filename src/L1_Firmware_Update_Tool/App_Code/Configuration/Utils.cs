@@ -11,7 +11,7 @@ namespace L1_Firmware_Update_Tool.App_Code.Configuration
         public const string SEPERATOR = ",";
         public const string EOF_NEWLINE = "\n";
 
-        // Command codes, carried in a frame's sequence field.
+        // Command codes, carried in a frame's command code field.
         public const int HANDSHAKE = 1;
         public const int GET_FIRMWARE_VERSION = 2;
         public const int UPDATE_FIRMWARE = 3;
