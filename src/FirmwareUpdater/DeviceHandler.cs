@@ -17,7 +17,7 @@ namespace FirmwareUpdater {
 
         private string responseMessage = StringTable.GetString0();
         private string portName = StringTable.GetString0();
-        private byte[] dKey;
+        private byte[] sessionKey;
         private byte[] rawResponseMessage;
         private string firmwareFilePath = StringTable.GetString0();
 
@@ -63,7 +63,7 @@ namespace FirmwareUpdater {
                     if (initConnectionStatus != 0)
                     {
                         this.devicePortStatus = false;
-                        this.dKey = null;
+                        this.sessionKey = null;
 
                         return initConnectionStatus;
                     }
@@ -99,9 +99,9 @@ namespace FirmwareUpdater {
 
 
 
-            this.dKey = Utils.getAESKey();
+            this.sessionKey = Utils.getAESKey();
 
-            if (this.dKey == null)
+            if (this.sessionKey == null)
             {
                 return status;
             }
@@ -109,7 +109,7 @@ namespace FirmwareUpdater {
             myRequest.SetMessageType(1);
             myRequest.SetCrc(0);
             myRequest.SetCommandCode(Utils.HANDSHAKE);
-            myRequest.SetPayload(Convert.ToBase64String(this.dKey));
+            myRequest.SetPayload(Convert.ToBase64String(this.sessionKey));
 
 
             string msg = myRequest.ToFrameString();
@@ -245,13 +245,13 @@ namespace FirmwareUpdater {
                     byte[] ivBytes = new byte[12];
                     byte[] tagBytes = new byte[16];
 
-                    byte[] ids = System.Text.Encoding.UTF8.GetBytes(this.firmwareFilePath);
+                    byte[] pathBytes = System.Text.Encoding.UTF8.GetBytes(this.firmwareFilePath);
 
-                    Array.Copy(ids, ids.Length - 12, ivBytes, 0, 12);
-                    Array.Copy(ids, ids.Length - 16, tagBytes, 0, 16);
+                    Array.Copy(pathBytes, pathBytes.Length - 12, ivBytes, 0, 12);
+                    Array.Copy(pathBytes, pathBytes.Length - 16, tagBytes, 0, 16);
 
 
-                    requestMessage = AesCipher.Encrypt(System.Text.Encoding.UTF8.GetBytes(requestMessage), this.dKey, ivBytes, tagBytes);
+                    requestMessage = AesCipher.Encrypt(System.Text.Encoding.UTF8.GetBytes(requestMessage), this.sessionKey, ivBytes, tagBytes);
                 }
 
 
@@ -329,7 +329,7 @@ namespace FirmwareUpdater {
 
                 CommandFrame myResponseMessage = null;
 
-                if (this.dKey == null)
+                if (this.sessionKey == null)
                 {
 
 
@@ -352,13 +352,13 @@ namespace FirmwareUpdater {
                     byte[] ivBytes = new byte[12];
                     byte[] tagBytes = new byte[16];
 
-                    byte[] ids = System.Text.Encoding.UTF8.GetBytes(this.firmwareFilePath);
+                    byte[] pathBytes = System.Text.Encoding.UTF8.GetBytes(this.firmwareFilePath);
 
-                    Array.Copy(ids, ids.Length - 12, ivBytes, 0, 12);
-                    Array.Copy(ids, ids.Length - 16, tagBytes, 0, 16);
+                    Array.Copy(pathBytes, pathBytes.Length - 12, ivBytes, 0, 12);
+                    Array.Copy(pathBytes, pathBytes.Length - 16, tagBytes, 0, 16);
 
 
-                    this.responseMessage = AesCipher.Decrypt(System.Convert.FromBase64String(responseMessage), this.dKey, ivBytes, tagBytes);
+                    this.responseMessage = AesCipher.Decrypt(System.Convert.FromBase64String(responseMessage), this.sessionKey, ivBytes, tagBytes);
 
 
                     myResponseMessage = new CommandFrame(this.responseMessage);

@@ -15,7 +15,7 @@ namespace FirmwareUpdater
         private bool connected;
 
         private SerialPort serialPort;
-        private IObserver dObserver;
+        private IObserver observer;
         private StringBuilder message = new StringBuilder();
 
 
@@ -62,7 +62,7 @@ namespace FirmwareUpdater
                 byte[] rawMessage;
 
                 
-                string deviceModel = this.dObserver.getDeviceModel();
+                string deviceModel = this.observer.getDeviceModel();
 
                 if (deviceModel == StringTable.GetString22())
                 {
@@ -80,7 +80,7 @@ namespace FirmwareUpdater
 
                         if (b == 10)
                         {
-                            this.dObserver.dataReceived(this.message.ToString());
+                            this.observer.dataReceived(this.message.ToString());
                             this.message.Clear();
                         }
                         else
@@ -108,7 +108,7 @@ namespace FirmwareUpdater
                     comPort.Read(rawMessage, 0, rawMessage.Length);
 
 
-                    this.dObserver.dataReceived(rawMessage);
+                    this.observer.dataReceived(rawMessage);
                 }
                 
             }
@@ -202,7 +202,7 @@ namespace FirmwareUpdater
 
         public void setObserver(IObserver myObserver)
         {
-            this.dObserver = myObserver;
+            this.observer = myObserver;
         }
 
 
