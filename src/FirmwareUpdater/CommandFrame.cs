@@ -172,14 +172,12 @@ namespace FirmwareUpdater {
             this.crc = this.ComputeCrc(this.payload);
 
 
-            string myMessage = this.messageType.ToString() + Utils.SEPERATOR +
+            return this.messageType.ToString() + Utils.SEPERATOR +
                 this.crc.ToString() + Utils.SEPERATOR +
                 this.commandCode.ToString() + Utils.SEPERATOR +
                 Utils.getSystemTimeStamp() + Utils.SEPERATOR +
                 this.errorCode.ToString() + Utils.SEPERATOR +
                 this.payload;
-
-            return myMessage;
         }
 
 

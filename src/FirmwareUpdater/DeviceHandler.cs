@@ -112,9 +112,7 @@ namespace FirmwareUpdater {
             myRequest.SetPayload(Convert.ToBase64String(this.sessionKey));
 
 
-            string msg = myRequest.ToFrameString();
-
-            string response = this.SendFrameAndWait(msg, true);
+            string response = this.SendFrameAndWait(myRequest.ToFrameString(), true);
 
 
             if (response == null || response == StringTable.GetString0())

@@ -144,7 +144,7 @@ namespace FirmwareUpdater
 
             byte[] bData = new byte[1];
 
-            bData[0] = Convert.ToByte(17);
+            bData[0] = 17;
 
             try
             {
@@ -155,7 +155,7 @@ namespace FirmwareUpdater
                     throw new Exception(StringTable.GetString83());
                 }
 
-                return Convert.ToInt32(response[0]);
+                return response[0];
 
             }
             catch(Exception e)

@@ -1,5 +1,4 @@
 using System;
-using L1_Firmware_Update_Tool.App_Code.BusinessObject;
 
 namespace L1_Firmware_Update_Tool.App_Code.BusinessObject
 {
