@@ -30,10 +30,10 @@ namespace Stubs
             this.tty = tty;
             this.version = version;
 
-            byte[] ids = Encoding.UTF8.GetBytes(keyText);
+            byte[] pathBytes = Encoding.UTF8.GetBytes(keyText);
 
-            Array.Copy(ids, ids.Length - 12, this.iv, 0, 12);
-            Array.Copy(ids, ids.Length - 16, this.tag, 0, 16);
+            Array.Copy(pathBytes, pathBytes.Length - 12, this.iv, 0, 12);
+            Array.Copy(pathBytes, pathBytes.Length - 16, this.tag, 0, 16);
         }
 
 
